@@ -29,7 +29,12 @@ public sealed class EventsApiServer : IDisposable
             HttpListenerContext ctx;
             try { ctx = await _listener.GetContextAsync(); }
             catch (Exception) when (!_listener.IsListening) { return; }
-            var (status, body) = Answer(ctx.Request);
+            int status;
+            JsonNode? body;
+            // A request that Answer cannot read, such as a PUT body that is not a JSON object, gets a 400
+            // instead of ending this loop, which would leave the stand-in listening but never answering.
+            try { (status, body) = Answer(ctx.Request); }
+            catch (Exception e) { (status, body) = (400, Error("bad_request", e.Message)); }
             ctx.Response.StatusCode = status;
             if (body != null)
             {
