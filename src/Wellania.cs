@@ -101,7 +101,7 @@ public sealed class WellaniaServer
         }
         // A leading "sha256=" is dropped; a header without it is compared as bare hex, so both
         // forms are accepted.
-        var provided = signatureHeader!.StartsWith("sha256=", StringComparison.Ordinal)
+        var provided = signatureHeader.StartsWith("sha256=", StringComparison.Ordinal)
             ? signatureHeader.Substring(7)
             : signatureHeader;
         // A tolerance of zero or less skips the timestamp check entirely, so any age is accepted,
@@ -114,7 +114,7 @@ public sealed class WellaniaServer
             if (Math.Abs(DateTimeOffset.UtcNow.ToUnixTimeSeconds() - ts) > toleranceSec) return false;
         }
 
-        using var hmac = new HMACSHA256(Encoding.UTF8.GetBytes(secret!));
+        using var hmac = new HMACSHA256(Encoding.UTF8.GetBytes(secret));
         // The signed payload is the timestamp text, a dot, then the raw body bytes, e.g.
         // "1700.{...}"; the body must be the exact received bytes, not re-serialized JSON.
         var prefix = Encoding.UTF8.GetBytes(timestamp + ".");
